@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+
+namespace Downloader.Tests
+{
+  // Serves one byte array on 127.0.0.1 as web servers do: Content-Length, and "Range: bytes=N-M" answered with 206.
+  public class TestServer : IDisposable
+  {
+    private readonly HttpListener listener = new HttpListener();
+
+    public TestServer(byte[] content)
+    {
+      this.Content = content;
+      var probe = new TcpListener(IPAddress.Loopback, 0);
+      probe.Start();
+      string prefix = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+      probe.Stop();
+      this.URL = prefix + "update.zip";
+      this.listener.Prefixes.Add(prefix);
+      this.listener.Start();
+      Task.Run(() => this.Listen());
+    }
+
+    public byte[] Content { get; }
+    public string URL { get; }
+    public List<string> Ranges { get; } = new List<string>();
+
+    private void Listen()
+    {
+      try
+      {
+        while (true)
+        {
+          HttpListenerContext context = this.listener.GetContext();
+          Task.Run(() => this.Serve(context));
+        }
+      }
+      catch (Exception)
+      {
+        // the listener was closed
+      }
+    }
+
+    private void Serve(HttpListenerContext context)
+    {
+      try
+      {
+        long from = 0, to = this.Content.Length - 1;
+        string range = context.Request.Headers["Range"];
+        if (range != null)
+        {
+          lock (this.Ranges)
+          {
+            this.Ranges.Add(range);
+          }
+          string[] bounds = range.Substring("bytes=".Length).Split('-');
+          from = long.Parse(bounds[0]);
+          if (bounds[1] != "")
+            to = Math.Min(to, long.Parse(bounds[1]));
+          context.Response.StatusCode = 206;
+          context.Response.AddHeader("Content-Range", "bytes " + from + "-" + to + "/" + this.Content.Length);
+        }
+        context.Response.ContentLength64 = to - from + 1;
+        context.Response.OutputStream.Write(this.Content, (int)from, (int)(to - from + 1));
+        context.Response.Close();
+      }
+      catch (Exception)
+      {
+        // the client closed the connection before the body was read
+      }
+    }
+
+    public void Dispose()
+    {
+      this.listener.Close();
+    }
+  }
+}
