@@ -186,7 +186,7 @@ namespace Downloader
     {
       // Normalize unzip directory path
       if (unzipDirectory == null)
-        unzipDirectory = new FileInfo(this.FileName).DirectoryName + "\\" + this.FileName.Split('\\').Last().Split('.').First();
+        unzipDirectory = new FileInfo(this.FileName).DirectoryName + Path.DirectorySeparatorChar + this.FileName.Split(Path.DirectorySeparatorChar).Last().Split('.').First();
 
       try
       {
@@ -223,17 +223,17 @@ namespace Downloader
 
     public void RunOldFilesCleaning(string unzipDirectory, string fileName = "FilesToDelete.txt")
     {
-      using (StreamReader sr = new StreamReader(unzipDirectory + "\\" + fileName))
+      using (StreamReader sr = new StreamReader(unzipDirectory + Path.DirectorySeparatorChar + fileName))
       {
         String line = sr.ReadToEnd();
         foreach (var item in line.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
         {
           try
           {
-            if (!IsInsideDirectory(unzipDirectory, unzipDirectory + "\\" + item))
+            if (!IsInsideDirectory(unzipDirectory, unzipDirectory + Path.DirectorySeparatorChar + item))
               continue;
 
-            FileInfo fi = new FileInfo(unzipDirectory + "\\" + item);
+            FileInfo fi = new FileInfo(unzipDirectory + Path.DirectorySeparatorChar + item);
             fi.Delete();
           }
           catch
@@ -242,13 +242,13 @@ namespace Downloader
         }
       }
 
-      FileInfo fiDelete = new FileInfo(unzipDirectory + "\\" + fileName);
+      FileInfo fiDelete = new FileInfo(unzipDirectory + Path.DirectorySeparatorChar + fileName);
       fiDelete.Delete();
     }
 
     public void ProcessSysFiles(string rootDirectory, string subDirectory = "SysFiles")
     {
-      string sysFilesPath = rootDirectory + "\\" + subDirectory;
+      string sysFilesPath = rootDirectory + Path.DirectorySeparatorChar + subDirectory;
       if (Directory.Exists(sysFilesPath))
       {
         DirectoryInfo sysFilesDirectory = new DirectoryInfo(sysFilesPath);
@@ -267,10 +267,10 @@ namespace Downloader
           {
             string folders = "";
 
-            var itemParts = itemDest.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (var dir in itemParts.Where(x => x != itemDest.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries).Last()))
+            var itemParts = itemDest.Split(new string[] { Path.DirectorySeparatorChar.ToString() }, StringSplitOptions.None);
+            foreach (var dir in itemParts.Where(x => x != itemDest.Split(new string[] { Path.DirectorySeparatorChar.ToString() }, StringSplitOptions.RemoveEmptyEntries).Last()))
             {
-              folders = folders + dir + "\\";
+              folders = folders + dir + Path.DirectorySeparatorChar;
               if (!Directory.Exists(folders))
               {
                 Directory.CreateDirectory(folders);
@@ -285,7 +285,7 @@ namespace Downloader
 
     public void ProcessUserFiles(string rootDirectory, string subDirectory = "UserFiles")
     {
-      string userFilesPath = rootDirectory + "\\" + subDirectory;
+      string userFilesPath = rootDirectory + Path.DirectorySeparatorChar + subDirectory;
       if (Directory.Exists(userFilesPath))
       {
         DirectoryInfo userFilesDirectory = new DirectoryInfo(userFilesPath);
@@ -310,10 +310,10 @@ namespace Downloader
           {
             string folders = "";
 
-            var itemParts = itemDest.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (var dir in itemParts.Where(x => x != itemDest.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries).Last()))
+            var itemParts = itemDest.Split(new string[] { Path.DirectorySeparatorChar.ToString() }, StringSplitOptions.None);
+            foreach (var dir in itemParts.Where(x => x != itemDest.Split(new string[] { Path.DirectorySeparatorChar.ToString() }, StringSplitOptions.RemoveEmptyEntries).Last()))
             {
-              folders = folders + dir + "\\";
+              folders = folders + dir + Path.DirectorySeparatorChar;
               if (!Directory.Exists(folders))
               {
                 Directory.CreateDirectory(folders);
@@ -329,7 +329,7 @@ namespace Downloader
 
     private static bool IsInsideDirectory(string baseDirectory, string path)
     {
-      string basePath = Path.GetFullPath(baseDirectory + "\\");
+      string basePath = Path.GetFullPath(baseDirectory + Path.DirectorySeparatorChar);
       if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
         basePath += Path.DirectorySeparatorChar;
       string fullPath = Path.GetFullPath(path);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using Xunit;
@@ -98,6 +99,89 @@ namespace Downloader.Tests
 
         Assert.Equal(BitConverter.ToString(MD5.HashData(Content)), downloader.GetMD5());
       }
+    }
+    [Fact]
+    public void UnZipExtractsIntoTheDefaultFolderOrRemovesItOnFailure()
+    {
+      string content = Path.Combine(this.directory, "content");
+      this.Write(content, "a.txt", "a");
+      this.Write(content, "sub/b.txt", "b");
+      string zip = Path.Combine(this.directory, "update.zip");
+      ZipFile.CreateFromDirectory(content, zip);
+      string target = Path.Combine(this.directory, "update");
+      this.Write(target, "stale.txt", "stale");
+
+      new FileDownloader("http://127.0.0.1/update.zip", zip).UnZip(null, true);
+
+      Assert.Equal("a", File.ReadAllText(Path.Combine(target, "a.txt")));
+      Assert.Equal("b", File.ReadAllText(Path.Combine(target, "sub", "b.txt")));
+      Assert.False(File.Exists(Path.Combine(target, "stale.txt")));
+      Assert.False(File.Exists(zip));
+
+      File.WriteAllText(zip, "not a zip");
+      new FileDownloader("http://127.0.0.1/update.zip", zip).UnZip();
+
+      Assert.False(Directory.Exists(target));
+    }
+
+    [Fact]
+    public void RunOldFilesCleaningDeletesTheListedFilesInsideTheFolderOnly()
+    {
+      string root = Path.Combine(this.directory, "app");
+      this.Write(root, "a.txt", "a");
+      this.Write(root, "sub/b.txt", "b");
+      this.Write(root, "keep.txt", "keep");
+      this.Write(this.directory, "outside.txt", "outside");
+      this.Write(root, "FilesToDelete.txt", "a.txt\r\n\nsub/b.txt\n../outside.txt\n");
+
+      new FileDownloader("http://127.0.0.1/update.zip").RunOldFilesCleaning(root);
+
+      Assert.Equal(new[] { Path.Combine(root, "keep.txt") }, Directory.GetFiles(root, "*", SearchOption.AllDirectories));
+      Assert.True(File.Exists(Path.Combine(this.directory, "outside.txt")));
+    }
+
+    [Fact]
+    public void ProcessSysFilesMovesTheSystemFilesOverTheApplication()
+    {
+      string root = Path.Combine(this.directory, "app");
+      this.Write(root, "a.txt", "old");
+      this.Write(root, "SysFiles/a.txt", "new");
+      this.Write(root, "SysFiles/sub/b.txt", "b");
+
+      new FileDownloader("http://127.0.0.1/update.zip").ProcessSysFiles(root);
+
+      Assert.Equal("new", File.ReadAllText(Path.Combine(root, "a.txt")));
+      Assert.Equal("b", File.ReadAllText(Path.Combine(root, "sub", "b.txt")));
+      Assert.False(Directory.Exists(Path.Combine(root, "SysFiles")));
+    }
+
+    [Fact]
+    public void ProcessUserFilesMovesInOnlyNewerOrMissingFiles()
+    {
+      string root = Path.Combine(this.directory, "app");
+      this.Write(root, "older.txt", "mine");
+      this.Write(root, "newer.txt", "mine");
+      this.Write(root, "UserFiles/older.txt", "update");
+      this.Write(root, "UserFiles/newer.txt", "update");
+      this.Write(root, "UserFiles/sub/c.txt", "update");
+      File.SetCreationTime(Path.Combine(root, "older.txt"), new DateTime(2000, 1, 1));
+      File.SetCreationTime(Path.Combine(root, "UserFiles", "older.txt"), new DateTime(2010, 1, 1));
+      File.SetCreationTime(Path.Combine(root, "newer.txt"), new DateTime(2010, 1, 1));
+      File.SetCreationTime(Path.Combine(root, "UserFiles", "newer.txt"), new DateTime(2000, 1, 1));
+
+      new FileDownloader("http://127.0.0.1/update.zip").ProcessUserFiles(root);
+
+      Assert.Equal("update", File.ReadAllText(Path.Combine(root, "older.txt")));
+      Assert.Equal("mine", File.ReadAllText(Path.Combine(root, "newer.txt")));
+      Assert.Equal("update", File.ReadAllText(Path.Combine(root, "sub", "c.txt")));
+      Assert.False(Directory.Exists(Path.Combine(root, "UserFiles")));
+    }
+
+    private void Write(string folder, string name, string text)
+    {
+      string path = Path.Combine(folder, name);
+      Directory.CreateDirectory(Path.GetDirectoryName(path));
+      File.WriteAllText(path, text);
     }
   }
 }
