@@ -100,6 +100,7 @@ namespace Downloader.Tests
         Assert.Equal(BitConverter.ToString(MD5.HashData(Content)), downloader.GetMD5());
       }
     }
+
     [Fact]
     public void UnZipExtractsIntoTheDefaultFolderOrRemovesItOnFailure()
     {

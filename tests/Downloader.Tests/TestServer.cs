@@ -10,10 +10,11 @@ namespace Downloader.Tests
   public class TestServer : IDisposable
   {
     private readonly HttpListener listener = new HttpListener();
+    private readonly byte[] content;
 
     public TestServer(byte[] content)
     {
-      this.Content = content;
+      this.content = content;
       var probe = new TcpListener(IPAddress.Loopback, 0);
       probe.Start();
       string prefix = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
@@ -24,7 +25,6 @@ namespace Downloader.Tests
       Task.Run(() => this.Listen());
     }
 
-    public byte[] Content { get; }
     public string URL { get; }
     public List<string> Ranges { get; } = new List<string>();
 
@@ -48,7 +48,7 @@ namespace Downloader.Tests
     {
       try
       {
-        long from = 0, to = this.Content.Length - 1;
+        long from = 0, to = this.content.Length - 1;
         string range = context.Request.Headers["Range"];
         if (range != null)
         {
@@ -61,10 +61,10 @@ namespace Downloader.Tests
           if (bounds[1] != "")
             to = Math.Min(to, long.Parse(bounds[1]));
           context.Response.StatusCode = 206;
-          context.Response.AddHeader("Content-Range", "bytes " + from + "-" + to + "/" + this.Content.Length);
+          context.Response.AddHeader("Content-Range", "bytes " + from + "-" + to + "/" + this.content.Length);
         }
         context.Response.ContentLength64 = to - from + 1;
-        context.Response.OutputStream.Write(this.Content, (int)from, (int)(to - from + 1));
+        context.Response.OutputStream.Write(this.content, (int)from, (int)(to - from + 1));
         context.Response.Close();
       }
       catch (Exception)
