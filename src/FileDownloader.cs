@@ -94,6 +94,7 @@ namespace Downloader
         }
         catch
         {
+          File.Delete(this.FileName + ".part");
         }
       }
 
@@ -102,6 +103,9 @@ namespace Downloader
 
       using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
       {
+        if (response.StatusCode != HttpStatusCode.PartialContent) // the server sends the whole file
+          _currentBytesSaved = 0;
+
         try
         {
           using (Stream stream = response.GetResponseStream())
@@ -113,7 +117,10 @@ namespace Downloader
                   blockSize :
                   result.Length - _currentBytesSaved;
 
-              _currentBytesSaved += stream.Read(result, _currentBytesSaved, (int)length);
+              int bytesRead = stream.Read(result, _currentBytesSaved, (int)length);
+              if (bytesRead == 0)
+                throw new EndOfStreamException();
+              _currentBytesSaved += bytesRead;
 
               SafeBlock(result, last_bytesRead,
                   _currentBytesSaved - last_bytesRead,
@@ -218,6 +225,7 @@ namespace Downloader
         DirectoryInfo directory = new DirectoryInfo(unzipDirectory);
         SetAttributesNormal(directory);
         directory.Delete(true);
+        throw;
       }
     }
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Downloader.Tests
@@ -26,7 +27,7 @@ namespace Downloader.Tests
     }
 
     [Fact]
-    public void StartDownloadSavesTheFileWithProgressThenCompletes()
+    public void StartDownloadSavesTheFileWithProgressThenCompletesOrFailsWhenTheServerSendsLess()
     {
       using (var server = new TestServer(Content))
       {
@@ -46,11 +47,20 @@ namespace Downloader.Tests
         Assert.Equal(loaded.Distinct().OrderBy(x => x), loaded);
         Assert.InRange(loaded.Last(), 1, downloader.Length);
         Assert.Equal(Content.Length, downloader.LoadedLength);
+
+        server.MaxRangeLength = 1000;
+        var cut = new FileDownloader(server.URL, path + ".cut");
+        Task<Exception> download = Task.Run(() => Record.Exception(cut.StartDownload));
+
+        Assert.True(download.Wait(10000));
+        Assert.NotNull(download.Result);
+        Assert.Equal(Content.Take(1000), File.ReadAllBytes(path + ".cut.part"));
+        Assert.False(File.Exists(path + ".cut"));
       }
     }
 
     [Fact]
-    public void CancelKeepsThePartAndANewDownloadAsksOnlyForTheRest()
+    public void CancelKeepsThePartAndANewDownloadAsksOnlyForTheRestOrStartsOver()
     {
       using (var server = new TestServer(Content))
       {
@@ -72,6 +82,17 @@ namespace Downloader.Tests
         Assert.StartsWith("bytes=" + partLength + "-", server.Ranges.Last());
         Assert.Equal(Content, File.ReadAllBytes(path));
         Assert.False(File.Exists(path + ".part"));
+
+        File.WriteAllBytes(path + ".part", Content.Concat(Content).ToArray());
+        new FileDownloader(server.URL, path).StartDownload();
+
+        Assert.Equal(Content, File.ReadAllBytes(path));
+
+        server.IgnoresRange = true;
+        File.WriteAllBytes(path + ".part", Content.Take(1000).ToArray());
+        new FileDownloader(server.URL, path).StartDownload();
+
+        Assert.Equal(Content, File.ReadAllBytes(path));
       }
     }
 
@@ -120,7 +141,7 @@ namespace Downloader.Tests
       Assert.False(File.Exists(zip));
 
       File.WriteAllText(zip, "not a zip");
-      new FileDownloader("http://127.0.0.1/update.zip", zip).UnZip();
+      Assert.ThrowsAny<Exception>(() => new FileDownloader("http://127.0.0.1/update.zip", zip).UnZip());
 
       Assert.False(Directory.Exists(target));
     }

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 namespace Downloader.Tests
 {
   // Serves one byte array on 127.0.0.1 as web servers do: Content-Length, and "Range: bytes=N-M" answered with 206.
+  // Like some servers, it can ignore Range (python's http.server) or answer at most MaxRangeLength bytes of it.
   public class TestServer : IDisposable
   {
     private readonly HttpListener listener = new HttpListener();
@@ -27,6 +28,8 @@ namespace Downloader.Tests
 
     public string URL { get; }
     public List<string> Ranges { get; } = new List<string>();
+    public bool IgnoresRange { get; set; }
+    public long MaxRangeLength { get; set; } = int.MaxValue;
 
     private void Listen()
     {
@@ -50,7 +53,7 @@ namespace Downloader.Tests
       {
         long from = 0, to = this.content.Length - 1;
         string range = context.Request.Headers["Range"];
-        if (range != null)
+        if (range != null && !this.IgnoresRange)
         {
           lock (this.Ranges)
           {
@@ -60,6 +63,7 @@ namespace Downloader.Tests
           from = long.Parse(bounds[0]);
           if (bounds[1] != "")
             to = Math.Min(to, long.Parse(bounds[1]));
+          to = Math.Min(to, from + this.MaxRangeLength - 1);
           context.Response.StatusCode = 206;
           context.Response.AddHeader("Content-Range", "bytes " + from + "-" + to + "/" + this.content.Length);
         }
