@@ -122,7 +122,7 @@ namespace Downloader
                 throw new EndOfStreamException();
               _currentBytesSaved += bytesRead;
 
-              SafeBlock(result, last_bytesRead,
+              SaveBlock(result, last_bytesRead,
                   _currentBytesSaved - last_bytesRead,
                   FileName);
             }
@@ -138,7 +138,7 @@ namespace Downloader
       }
     }
 
-    private void SafeBlock(byte[] buffer, long last_bytesRead, long length, string filePathToSave)
+    private void SaveBlock(byte[] buffer, long last_bytesRead, long length, string filePathToSave)
     {
       using (FileStream stream = new FileStream(filePathToSave + ".part",
               FileMode.OpenOrCreate, FileAccess.ReadWrite))
