@@ -112,7 +112,7 @@ namespace Downloader
           {
             while ((_currentBytesSaved < result.Length) && (!this.IsCanceled))
             {
-              long last_bytesRead = _currentBytesSaved;
+              long blockStart = _currentBytesSaved;
               long length = (result.Length - _currentBytesSaved > blockSize) ?
                   blockSize :
                   result.Length - _currentBytesSaved;
@@ -122,8 +122,8 @@ namespace Downloader
                 throw new EndOfStreamException();
               _currentBytesSaved += bytesRead;
 
-              SaveBlock(result, last_bytesRead,
-                  _currentBytesSaved - last_bytesRead,
+              SaveBlock(result, blockStart,
+                  _currentBytesSaved - blockStart,
                   FileName);
             }
           }
@@ -138,13 +138,13 @@ namespace Downloader
       }
     }
 
-    private void SaveBlock(byte[] buffer, long last_bytesRead, long length, string filePathToSave)
+    private void SaveBlock(byte[] buffer, long blockStart, long length, string filePathToSave)
     {
       using (FileStream stream = new FileStream(filePathToSave + ".part",
               FileMode.OpenOrCreate, FileAccess.ReadWrite))
       {
-        stream.Read(new byte[buffer.Length], 0, (int)last_bytesRead);
-        stream.Write(buffer, (int)last_bytesRead, (int)length);
+        stream.Read(new byte[buffer.Length], 0, (int)blockStart);
+        stream.Write(buffer, (int)blockStart, (int)length);
       }
 
       _counter++;
