@@ -305,10 +305,10 @@ namespace Downloader
 
           if (File.Exists(itemDest))
           {
-            var itemDestLastWriteTime = new FileInfo(itemDest).CreationTime;
-            var itemLastWriteTime = new FileInfo(item).CreationTime;
+            var itemDestCreationTime = new FileInfo(itemDest).CreationTime;
+            var itemCreationTime = new FileInfo(item).CreationTime;
 
-            if (itemDestLastWriteTime < itemLastWriteTime)
+            if (itemDestCreationTime < itemCreationTime)
             {
               File.Delete(itemDest);
               File.Move(item, itemDest);
