@@ -233,8 +233,8 @@ namespace Downloader
     {
       using (StreamReader sr = new StreamReader(unzipDirectory + Path.DirectorySeparatorChar + fileName))
       {
-        String line = sr.ReadToEnd();
-        foreach (var item in line.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+        String text = sr.ReadToEnd();
+        foreach (var item in text.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
         {
           try
           {
