@@ -99,7 +99,7 @@ namespace Downloader
       }
 
       request = (HttpWebRequest)HttpWebRequest.Create(URL);
-      request.AddRange(_currentBytesSaved, (int)_totalBytes);
+      request.AddRange(_currentBytesSaved, _totalBytes);
 
       using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
       {
